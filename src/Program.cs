@@ -1,0 +1,114 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Threading;
+using System.IO;
+
+namespace update
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            string updV_1_0 = "1.0.0";
+            System.IO.File.WriteAllText("updversion.ini", updV_1_0);
+            string actV = System.IO.File.ReadAllText("version.ini");
+            string updV_2 = System.IO.File.ReadAllText("updversion.ini");
+            WebClient client = new WebClient();
+           
+            Console.Title = "Центр обновлений MultiPlayer";
+            Console.WriteLine("Завершение MultiTerminal...");
+
+            Process.Start("cmd.exe","/C taskkill /im MultiTerminal.exe");
+            // Проверяем актуальность обновлятора.
+            if (updV_2 == client.DownloadString("https://updates.example/MultiTerminalUpdater/main/updateversion.txt"))
+            {
+
+            }
+            else
+            {
+                Console.WriteLine("Ошибка, код 10, Старая версия обновлятора!");
+                Thread.Sleep(2000);
+                Environment.Exit(10);
+            }
+
+            Console.Clear();
+
+            Console.WriteLine("Версия MultiTerminal на сервере: " + client.DownloadString("https://updates.example/MultiTerminalUpdater/main/version.txt"));
+            Console.WriteLine("Ваша версия MultiTerminal: " + actV);
+            Console.WriteLine("Добро пожаловать в Центр обновлений MultiPlayer!");
+            Console.WriteLine("Выберите действие: ");
+            Console.WriteLine("1. Установка обновлений");
+            Console.WriteLine("2. Удаление обновлений");
+            string pact = Console.ReadLine();
+            switch (pact)
+            {
+
+                case "1":
+                    Console.Clear();
+                    if (client.DownloadString("https://updates.example/MultiTerminalUpdater/main/version.txt").Contains(actV))
+                    {
+                        Console.WriteLine("У вас уже установлены все последнии обновления!");
+                        Console.WriteLine("Нажмите любую кнопку для выхода...");
+                        Console.ReadKey();
+                        break;
+                    }
+                    else
+                    {
+                        System.IO.File.Move("MultiTerminal.exe", "MultiTerminal.exe.bak");
+                        client.DownloadFile("https://updates.example/MultiTerminalUpdater/main/MultiTerminal.exe", "MultiTerminal.exe");
+                        System.IO.File.Move("version.ini", "version.ini.bak.old");
+                        client.DownloadFile("https://updates.example/MultiTerminalUpdater/main/version.ini", "version.ini");
+                        Console.WriteLine("Обновления установлены!");
+                        Console.WriteLine("Нажмите любую кнопку для выхода...");
+                        Console.ReadKey();
+                        Environment.Exit(0);
+                    }
+                    break;
+
+                case "2":
+                    Console.Clear();
+                    Console.WriteLine("ВНИМАНИЕ! Поддержка версий 0.2.2- прекращена! Теперь будет невозможно откатится на прошлые версии посли обновления!");
+                    Console.WriteLine("Напишите \"pardon\" что бы отменить последующие действия, или же нажмите \"Enter\" что бы продолжить откат");
+                    string text2 = Console.ReadLine();
+
+                    switch (text2)
+                    {
+                        case "pardon":
+                            Environment.Exit(5);
+                            break;
+                        case "":
+                            break;
+                    }
+                    Console.WriteLine("Удаляем обновление...");
+                    if (System.IO.File.Exists("MultiTerminal.exe.bak") && System.IO.File.Exists("version.ini.bak.old"))
+                    {
+                        System.IO.File.Delete("MultiTerminal.exe");
+                        System.IO.File.Move("MultiTerminal.exe.bak", "MultiTerminal.exe");
+                        System.IO.File.Delete("version.ini");
+                        System.IO.File.Move("version.ini.bak.old", "version.ini");
+                        Console.WriteLine("Текущее обновление удалено!");
+                        Console.WriteLine("Нажмите любую кнопку для выхода...");
+                        Console.ReadKey();
+                        Environment.Exit(0);
+                    }
+                    else
+                    {
+                        Console.WriteLine("На вашем компьютере нету новых обновлений");
+                        Console.WriteLine("Нажмите любую кнопку для выхода...");
+                        Console.ReadKey();
+                        Environment.Exit(0);
+                    }
+                    break;
+
+                default:
+                    Console.ForegroundColor = ConsoleColor.Red;
+                    Console.WriteLine("Неизвестный символ. Выходим из программы...");
+                    Thread.Sleep(5000);
+                    Environment.Exit(0);
+                    break;
+            }
+            
+        }
+    }
+}
