@@ -15,13 +15,14 @@ namespace update
             string actV = System.IO.File.ReadAllText("version.ini");
             string updV_2 = System.IO.File.ReadAllText("updversion.ini");
             WebClient client = new WebClient();
+            string server = Environment.GetEnvironmentVariable("UPDATE_SERVER") ?? "https://updates.example/MultiTerminalUpdater/main/";
            
             Console.Title = "Центр обновлений MultiPlayer";
             Console.WriteLine("Завершение MultiTerminal...");
 
             Process.Start("cmd.exe","/C taskkill /im MultiTerminal.exe");
             // Проверяем актуальность обновлятора.
-            if (updV_2 == client.DownloadString("https://updates.example/MultiTerminalUpdater/main/updateversion.txt"))
+            if (updV_2 == client.DownloadString(server + "updateversion.txt"))
             {
 
             }
@@ -34,7 +35,7 @@ namespace update
 
             Console.Clear();
 
-            Console.WriteLine("Версия MultiTerminal на сервере: " + client.DownloadString("https://updates.example/MultiTerminalUpdater/main/version.txt"));
+            Console.WriteLine("Версия MultiTerminal на сервере: " + client.DownloadString(server + "version.txt"));
             Console.WriteLine("Ваша версия MultiTerminal: " + actV);
             Console.WriteLine("Добро пожаловать в Центр обновлений MultiPlayer!");
             Console.WriteLine("Выберите действие: ");
@@ -46,7 +47,7 @@ namespace update
 
                 case "1":
                     Console.Clear();
-                    if (client.DownloadString("https://updates.example/MultiTerminalUpdater/main/version.txt").Contains(actV))
+                    if (client.DownloadString(server + "version.txt").Contains(actV))
                     {
                         Console.WriteLine("У вас уже установлены все последнии обновления!");
                         Console.WriteLine("Нажмите любую кнопку для выхода...");
@@ -56,9 +57,9 @@ namespace update
                     else
                     {
                         System.IO.File.Move("MultiTerminal.exe", "MultiTerminal.exe.bak");
-                        client.DownloadFile("https://updates.example/MultiTerminalUpdater/main/MultiTerminal.exe", "MultiTerminal.exe");
+                        client.DownloadFile(server + "MultiTerminal.exe", "MultiTerminal.exe");
                         System.IO.File.Move("version.ini", "version.ini.bak.old");
-                        client.DownloadFile("https://updates.example/MultiTerminalUpdater/main/version.ini", "version.ini");
+                        client.DownloadFile(server + "version.ini", "version.ini");
                         Console.WriteLine("Обновления установлены!");
                         Console.WriteLine("Нажмите любую кнопку для выхода...");
                         Console.ReadKey();
