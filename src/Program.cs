@@ -56,9 +56,9 @@ namespace update
                     }
                     else
                     {
-                        System.IO.File.Move("MultiTerminal.exe", "MultiTerminal.exe.bak");
+                        System.IO.File.Move("MultiTerminal.exe", "MultiTerminal.exe.bak", true);
+                        System.IO.File.Copy("version.ini", "version.ini.bak.old", true);
                         client.DownloadFile(server + "MultiTerminal.exe", "MultiTerminal.exe");
-                        System.IO.File.Move("version.ini", "version.ini.bak.old");
                         client.DownloadFile(server + "version.ini", "version.ini");
                         Console.WriteLine("Обновления установлены!");
                         Console.WriteLine("Нажмите любую кнопку для выхода...");

@@ -31,11 +31,11 @@ namespace update.Tests
         }
 
         // Runs update.dll in a terminal (script) in dir, answering with input, against a copy of stubs/server
-        // that serves updateVersion as the updater's current version.
-        static (int Code, string Output) Run(string dir, string input, string updateVersion = "1.0.0")
+        // that serves updateVersion as the updater's current version and lacks the file named missing.
+        static (int Code, string Output) Run(string dir, string input, string updateVersion = "1.0.0", string missing = "")
         {
             string served = Directory.CreateTempSubdirectory().FullName;
-            foreach (string file in Directory.GetFiles(Path.Combine(Stubs, "server")))
+            foreach (string file in Directory.GetFiles(Path.Combine(Stubs, "server")).Where(file => Path.GetFileName(file) != missing))
             {
                 File.Copy(file, Path.Combine(served, Path.GetFileName(file)));
             }
@@ -71,6 +71,8 @@ namespace update.Tests
         public void InstallReplacesFilesWhenServerIsNewer()
         {
             string dir = Folder("1.0.0");
+            File.WriteAllText(Path.Combine(dir, "MultiTerminal.exe.bak"), "older build");
+            File.WriteAllText(Path.Combine(dir, "version.ini.bak.old"), "0.9.0");
             var (code, output) = Run(dir, "1\nx");
             Assert.Equal(0, code);
             Assert.Contains("/C taskkill /im MultiTerminal.exe", output);
@@ -100,6 +102,11 @@ namespace update.Tests
             Run(dir, "1\nx");
             var (code, output) = Run(dir, "2\n\nx");
             Assert.Equal(0, code);
+            Assert.Contains("Текущее обновление удалено!", output);
+            AssertUntouched(dir, "1.0.0");
+            (code, output) = Run(dir, "1\nx", "1.0.0", "MultiTerminal.exe");
+            Assert.NotEqual(0, code);
+            (code, output) = Run(dir, "2\n\nx");
             Assert.Contains("Текущее обновление удалено!", output);
             AssertUntouched(dir, "1.0.0");
         }
