@@ -10,10 +10,10 @@ namespace update
     {
         static void Main(string[] args)
         {
-            string updV_1_0 = "1.0.0";
-            System.IO.File.WriteAllText("updversion.ini", updV_1_0);
-            string actV = System.IO.File.ReadAllText("version.ini");
-            string updV_2 = System.IO.File.ReadAllText("updversion.ini");
+            string updaterVersion = "1.0.0";
+            System.IO.File.WriteAllText("updversion.ini", updaterVersion);
+            string installedVersion = System.IO.File.ReadAllText("version.ini");
+            string savedUpdaterVersion = System.IO.File.ReadAllText("updversion.ini");
             WebClient client = new WebClient();
             string server = Environment.GetEnvironmentVariable("UPDATE_SERVER") ?? "https://updates.example/MultiTerminalUpdater/main/";
            
@@ -22,7 +22,7 @@ namespace update
 
             Process.Start("cmd.exe","/C taskkill /im MultiTerminal.exe");
             // Проверяем актуальность обновлятора.
-            if (updV_2 == client.DownloadString(server + "updateversion.txt"))
+            if (savedUpdaterVersion == client.DownloadString(server + "updateversion.txt"))
             {
 
             }
@@ -36,7 +36,7 @@ namespace update
             Console.Clear();
 
             Console.WriteLine("Версия MultiTerminal на сервере: " + client.DownloadString(server + "version.txt"));
-            Console.WriteLine("Ваша версия MultiTerminal: " + actV);
+            Console.WriteLine("Ваша версия MultiTerminal: " + installedVersion);
             Console.WriteLine("Добро пожаловать в Центр обновлений MultiPlayer!");
             Console.WriteLine("Выберите действие: ");
             Console.WriteLine("1. Установка обновлений");
@@ -47,7 +47,7 @@ namespace update
 
                 case "1":
                     Console.Clear();
-                    if (client.DownloadString(server + "version.txt").Contains(actV))
+                    if (client.DownloadString(server + "version.txt").Contains(installedVersion))
                     {
                         Console.WriteLine("У вас уже установлены все последнии обновления!");
                         Console.WriteLine("Нажмите любую кнопку для выхода...");
