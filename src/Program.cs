@@ -41,8 +41,8 @@ namespace update
             Console.WriteLine("Выберите действие: ");
             Console.WriteLine("1. Установка обновлений");
             Console.WriteLine("2. Удаление обновлений");
-            string pact = Console.ReadLine();
-            switch (pact)
+            string action = Console.ReadLine();
+            switch (action)
             {
 
                 case "1":
@@ -71,9 +71,9 @@ namespace update
                     Console.Clear();
                     Console.WriteLine("ВНИМАНИЕ! Поддержка версий 0.2.2- прекращена! Теперь будет невозможно откатится на прошлые версии посли обновления!");
                     Console.WriteLine("Напишите \"pardon\" что бы отменить последующие действия, или же нажмите \"Enter\" что бы продолжить откат");
-                    string text2 = Console.ReadLine();
+                    string answer = Console.ReadLine();
 
-                    switch (text2)
+                    switch (answer)
                     {
                         case "pardon":
                             Environment.Exit(5);
